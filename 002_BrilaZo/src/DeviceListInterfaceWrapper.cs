@@ -1,0 +1,35 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace BrilaZo
+{
+    public class DeviceListInterfaceWrapper : IDisposable
+    {
+        unsafe private DeviceListInterface* fDeviceListInterface;
+
+        private unsafe void ReleaseDeviceList()
+        {
+            DeviceListInterface* local1 = this.fDeviceListInterface;
+            if (local1 != null)
+            {
+                // Stop before delete, so stopListening never touches freed memory.
+                Module1.stopListening(local1);
+                Module1.delete(local1);
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // The native list is released only on explicit Dispose, never from the finalizer path.
+            if (disposing)
+            {
+                this.ReleaseDeviceList();
+            }
+        }
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
