@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
 namespace BrilaZo
@@ -6,6 +7,17 @@ namespace BrilaZo
     public class DeviceListInterfaceWrapper : IDisposable
     {
         unsafe private DeviceListInterface* fDeviceListInterface;
+
+        public unsafe DeviceListInterfaceWrapper()
+        {
+            this.fDeviceListInterface = Module1.@new();
+            Module1.startListening(this.fDeviceListInterface);
+        }
+
+        public unsafe ConcurrentDictionary<string, FENSANIADeviceInfo> GetDeviceList()
+        {
+            return Module1.getDeviceList(this.fDeviceListInterface);
+        }
 
         private unsafe void ReleaseDeviceList()
         {

@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace BrilaZo
+{
+    /// <summary>
+    /// One multicast DNS browser, kept in unmanaged memory: made by Module1.@new, freed by
+    /// Module1.delete. Its managed parts, the socket and the records heard, are reached through
+    /// GCHandles.
+    /// </summary>
+    internal struct DeviceListInterface
+    {
+        public GCHandle fSocket;
+        public GCHandle fRecords;
+    }
+}
