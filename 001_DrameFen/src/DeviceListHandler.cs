@@ -103,7 +103,8 @@ namespace DrameFen
 
         private void CheckAllFirmware(object sender, object e)
         {
-            foreach (var m in fDeviceListWithNames)
+            // The entries as discovered: their names are the keys that the Set methods look up.
+            foreach (var m in fDeviceList)
             {
                 FindModel(m.Value);
                 FindFirmware(m.Value);
@@ -129,10 +130,10 @@ namespace DrameFen
                     FirmwareVersion latest_firmware = FirmwareVersion.CreateFirmwareVersion(latest_firmware_name);
                     Console.WriteLine("Current " + m.fModel + " Firmware: " + latest_firmware_name);
                     // A negative result means the device's firmware is older than the latest
-                    // release. The flag is only ever set here, never cleared.
-                    if (latest_firmware != null && m.fFirmware != null && m.fFirmware.ComapreTo(latest_firmware) < 0)
+                    // release. The flag is cleared again once the device is up to date.
+                    if (latest_firmware != null && m.fFirmware != null)
                     {
-                        m.fUpdateAvailable = true;
+                        m.fUpdateAvailable = m.fFirmware.ComapreTo(latest_firmware) < 0;
                         // Timer and Task.Run code runs off the UI thread, so panel changes go
                         // through the dispatcher.
                         fStackPanel.Dispatcher.Invoke(RefreshStackPanel);
@@ -202,10 +203,12 @@ namespace DrameFen
                     {
                         //JSON PARSING
                         firmware = ParseJson("value", json);
-                        // Keeps the text before the first backslash. For example, 2.1.0\nbuild 7
-                        // becomes 2.1.0. With no backslash, Substring(0, -1) throws, the catch
-                        // logs it, and the firmware stays unset.
-                        firmware = firmware.Substring(0, firmware.IndexOf("\\"));
+                        // Keeps the text before the first backslash, if any. For example,
+                        // 2.1.0\nbuild 7 becomes 2.1.0.
+                        if (firmware.IndexOf("\\") != -1)
+                        {
+                            firmware = firmware.Substring(0, firmware.IndexOf("\\"));
+                        }
                     }
                     //SWITCH PARSING
                     if (firmware.IndexOf("\n") != -1)
