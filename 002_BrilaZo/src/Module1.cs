@@ -152,12 +152,9 @@ namespace BrilaZo
                 {
                     ReadResponse(packet, records);
                 }
-                catch (IndexOutOfRangeException)
+                catch (Exception e) when (e is IndexOutOfRangeException || e is ArgumentOutOfRangeException)
                 {
                     // A truncated packet is dropped.
-                }
-                catch (ArgumentOutOfRangeException)
-                {
                 }
             }
         }
