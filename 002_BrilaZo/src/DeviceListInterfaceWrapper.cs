@@ -27,6 +27,8 @@ namespace BrilaZo
                 // Stop before delete, so stopListening never touches freed memory.
                 Module1.stopListening(local1);
                 Module1.delete(local1);
+                // Cleared, so a second Dispose finds nothing left to release.
+                this.fDeviceListInterface = null;
             }
         }
 

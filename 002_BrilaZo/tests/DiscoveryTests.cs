@@ -61,6 +61,8 @@ namespace BrilaZo.Tests
                 wrapper = new DeviceListInterfaceWrapper();
                 devices = WaitForUnits(wrapper, 2);
                 wrapper.Dispose();
+                // A second Dispose, which IDisposable permits, must not release the list again.
+                wrapper.Dispose();
                 Assert.Equal(2, devices.Count);
             }
         }
