@@ -116,7 +116,7 @@ namespace DrameFen
             }
         }
 
-        void CheckCurrentFirmware(FENSANIADeviceInfo m)
+        void CheckCurrentFirmware(FENSANIADeviceInfo m, string key)
         {
             Task.Run(async () =>
             {
@@ -133,7 +133,12 @@ namespace DrameFen
                     // release. The flag is cleared again once the device is up to date.
                     if (latest_firmware != null && m.fFirmware != null)
                     {
-                        m.fUpdateAvailable = m.fFirmware.ComapreTo(latest_firmware) < 0;
+                        // A setter may have replaced m meanwhile, so the flag goes on the entry
+                        // stored under key now.
+                        lock (fDeviceListWithNames)
+                        {
+                            fDeviceListWithNames[key].fUpdateAvailable = m.fFirmware.ComapreTo(latest_firmware) < 0;
+                        }
                         // Timer and Task.Run code runs off the UI thread, so panel changes go
                         // through the dispatcher.
                         fStackPanel.Dispatcher.Invoke(RefreshStackPanel);
@@ -261,35 +266,45 @@ namespace DrameFen
         /// </summary>
         void SetDeviceName(FENSANIADeviceInfo m, string name)
         {
-            FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
-            dup.fName = name;
-            fDeviceListWithNames[m.fUID + m.fServiceType + m.fName] = dup;
+            lock (fDeviceListWithNames)
+            {
+                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
+                dup.fName = name;
+                fDeviceListWithNames[m.fUID + m.fServiceType + m.fName] = dup;
+            }
             fStackPanel.Dispatcher.Invoke(RefreshStackPanel);
         }
         /// <summary>
         /// The stored entry is replaced by a new instance built from it rather than edited in
         /// place. Model and firmware arrive from separate tasks, so whichever setter sees the other
-        /// value already present starts the release check.
+        /// value already present starts the release check. Each setter holds the dictionary's lock
+        /// from reading the entry to storing the new one, so no lookup's result is lost.
         /// </summary>
         void SetModel(FENSANIADeviceInfo m, string model)
         {
-            FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
-            dup.fModel = model;
-            fDeviceListWithNames[m.fUID+m.fServiceType+m.fName] = dup;
-            if (dup.fFirmware != null)
+            lock (fDeviceListWithNames)
             {
-                CheckCurrentFirmware(dup);
+                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
+                dup.fModel = model;
+                fDeviceListWithNames[m.fUID+m.fServiceType+m.fName] = dup;
+                if (dup.fFirmware != null)
+                {
+                    CheckCurrentFirmware(dup, m.fUID + m.fServiceType + m.fName);
+                }
             }
         }
         void SetFirmware(FENSANIADeviceInfo m, string firmware)
         {
-            FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
-            dup.fFirmware = FirmwareVersion.CreateFirmwareVersion(firmware);
-            fDeviceListWithNames[m.fUID + m.fServiceType + m.fName] = dup;
-            // Precondition: fModel is non-null.
-            if (!dup.fModel.Equals(""))
+            lock (fDeviceListWithNames)
             {
-                CheckCurrentFirmware(dup);
+                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
+                dup.fFirmware = FirmwareVersion.CreateFirmwareVersion(firmware);
+                fDeviceListWithNames[m.fUID + m.fServiceType + m.fName] = dup;
+                // Precondition: fModel is non-null.
+                if (!dup.fModel.Equals(""))
+                {
+                    CheckCurrentFirmware(dup, m.fUID + m.fServiceType + m.fName);
+                }
             }
         }
 
@@ -346,14 +361,14 @@ namespace DrameFen
                     if (!fDeviceList.ContainsKey(m.Key))
                     {
                         //INSERT
-                        FindModel(m.Value);
-                        FindFirmware(m.Value);
                         // fDeviceList keeps the entries as discovered, for the Equals change test.
                         // fDeviceListWithNames keeps separate instances that the lookups fill in
-                        // for display.
+                        // for display, so the lookups start once that instance is stored.
                         fDeviceList[m.Key] = m.Value;
                         FENSANIADeviceInfo newdevice = new FENSANIADeviceInfo(m.Value);
                         fDeviceListWithNames[m.Key] = newdevice;
+                        FindModel(m.Value);
+                        FindFirmware(m.Value);
                         // Hosts do not set NeedsRefresh here. Their panel refresh comes later,
                         // from SetDeviceName, once the name lookup finishes.
                         if (m.Value.fServiceType.Equals("netiohost"))
@@ -368,13 +383,13 @@ namespace DrameFen
                     else if (!fDeviceList[m.Key].Equals(m.Value))
                     {
                         //UPDATE
-                        FindModel(m.Value);
-                        FindFirmware(m.Value);
                         // A changed entry gets a fresh display instance, and the model, firmware
                         // and name lookups start again.
                         fDeviceList[m.Key] = m.Value;
                         FENSANIADeviceInfo newdevice = new FENSANIADeviceInfo(m.Value);
                         fDeviceListWithNames[m.Key] = newdevice;
+                        FindModel(m.Value);
+                        FindFirmware(m.Value);
                         if (m.Value.fServiceType.Equals("netiohost"))
                         {
                             FindName(m.Value);
