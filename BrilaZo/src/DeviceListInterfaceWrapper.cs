@@ -10,13 +10,13 @@ namespace BrilaZo
 
         public unsafe DeviceListInterfaceWrapper()
         {
-            this.fDeviceListInterface = Module1.@new();
-            Module1.startListening(this.fDeviceListInterface);
+            this.fDeviceListInterface = DeviceListFunctions.create();
+            DeviceListFunctions.startListening(this.fDeviceListInterface);
         }
 
         public unsafe ConcurrentDictionary<string, FENSANIADeviceInfo> GetDeviceList()
         {
-            return Module1.getDeviceList(this.fDeviceListInterface);
+            return DeviceListFunctions.getDeviceList(this.fDeviceListInterface);
         }
 
         private unsafe void ReleaseDeviceList()
@@ -25,8 +25,8 @@ namespace BrilaZo
             if (local1 != null)
             {
                 // Stop before delete, so stopListening never touches freed memory.
-                Module1.stopListening(local1);
-                Module1.delete(local1);
+                DeviceListFunctions.stopListening(local1);
+                DeviceListFunctions.delete(local1);
                 // Cleared, so a second Dispose finds nothing left to release.
                 this.fDeviceListInterface = null;
             }

@@ -15,7 +15,7 @@ namespace BrilaZo
     /// A records of every response heard there. Records are never expired: the caller makes a new
     /// interface to forget units that left.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class DeviceListFunctions
     {
         private const int kPort = 5353;
         private static readonly IPAddress kGroup = IPAddress.Parse("224.0.0.251");
@@ -36,7 +36,7 @@ namespace BrilaZo
             public Dictionary<string, string> fAddresses = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
 
-        public static DeviceListInterface* @new()
+        public static DeviceListInterface* create()
         {
             DeviceListInterface* d = (DeviceListInterface*)Marshal.AllocHGlobal(sizeof(DeviceListInterface));
             d->fSocket = default(GCHandle);
