@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 
 namespace BrilaZo
 {
@@ -21,18 +20,17 @@ namespace BrilaZo
 
         private unsafe void ReleaseDeviceList()
         {
-            DeviceListInterface* local1 = this.fDeviceListInterface;
-            if (local1 != null)
+            if (this.fDeviceListInterface != null)
             {
                 // Stop before delete, so stopListening never touches freed memory.
-                DeviceListFunctions.stopListening(local1);
-                DeviceListFunctions.delete(local1);
+                DeviceListFunctions.stopListening(this.fDeviceListInterface);
+                DeviceListFunctions.delete(this.fDeviceListInterface);
                 // Cleared, so a second Dispose finds nothing left to release.
                 this.fDeviceListInterface = null;
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // The native list is released only on explicit Dispose, never from the finalizer path.
             if (disposing)
