@@ -124,8 +124,7 @@ namespace DrameFen
                 {
                     // UrlPathEncode percent-encodes characters such as spaces in the model name.
                     string url = HttpUtility.UrlPathEncode("http://firmware.example/api/device/" + m.fModel + "/firmware");
-                    string response = await fHttp.GetStringAsync(url);
-                    string json = response;
+                    string json = await fHttp.GetStringAsync(url);
                     string latest_firmware_name = ParseJson("version", json);
                     FirmwareVersion latest_firmware = FirmwareVersion.CreateFirmwareVersion(latest_firmware_name);
                     Console.WriteLine("Current " + m.fModel + " Firmware: " + latest_firmware_name);
@@ -174,9 +173,7 @@ namespace DrameFen
                 {
                     string url = HttpUtility.UrlPathEncode(m.fURL + "datastore/avb/" + m.fUID + "/entity_name");
                     HttpResponseMessage test = await fHttp.GetAsync(url);
-                    string response = await fHttp.GetStringAsync(url);
-
-                    string json = response;
+                    string json = await fHttp.GetStringAsync(url);
                     Console.WriteLine(m.fName + " DeviceName: " + json);
                     //JSON PARSING
                     string newname = ParseJson("value", json);
@@ -201,8 +198,7 @@ namespace DrameFen
                     {
                         url = HttpUtility.UrlPathEncode(m.fURL + "firmware_version");
                     }
-                    string response = await fHttp.GetStringAsync(url);
-                    string json = response;
+                    string json = await fHttp.GetStringAsync(url);
                     string firmware = json;
                     if (!m.fServiceType.Equals("netioswitch"))
                     {
@@ -245,8 +241,7 @@ namespace DrameFen
                         return;
                     }
                     string url = HttpUtility.UrlPathEncode(m.fURL + "datastore/avb/" + m.fUID + "/model_name");
-                    string response = await fHttp.GetStringAsync(url);
-                    string json = response;
+                    string json = await fHttp.GetStringAsync(url);
                     model = ParseJson("value", json);
                     Console.WriteLine(m.fName + " Model: " + model);
                     SetModel(m, model);

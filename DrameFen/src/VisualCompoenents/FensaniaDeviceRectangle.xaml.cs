@@ -92,7 +92,7 @@ namespace DrameFen.VisualCompoenents
             Console.WriteLine ("Rectangle Clicked");
             if (fIsDevice)
             {
-                BrowserApplication browser = (BrowserApplication)GetDefaultBrowser();
+                BrowserApplication browser = GetDefaultBrowser();
 
                 switch (browser)
                 {
@@ -210,7 +210,6 @@ namespace DrameFen.VisualCompoenents
             {
                 if (l_subKey != null)
                 {
-                    l_subKey.GetSubKeyNames();
                     foreach (var l_key in l_subKey.GetSubKeyNames())
                     {
                         using (var l_keyItem = l_subKey.OpenSubKey(l_key))
