@@ -277,28 +277,30 @@ namespace DrameFen
         /// </summary>
         void SetModel(FENSANIADeviceInfo m, string model)
         {
+            string key = m.fUID + m.fServiceType + m.fName;
             lock (fDeviceListWithNames)
             {
-                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
+                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
                 dup.fModel = model;
-                fDeviceListWithNames[m.fUID+m.fServiceType+m.fName] = dup;
+                fDeviceListWithNames[key] = dup;
                 if (dup.fFirmware != null)
                 {
-                    CheckCurrentFirmware(dup, m.fUID + m.fServiceType + m.fName);
+                    CheckCurrentFirmware(dup, key);
                 }
             }
         }
         void SetFirmware(FENSANIADeviceInfo m, string firmware)
         {
+            string key = m.fUID + m.fServiceType + m.fName;
             lock (fDeviceListWithNames)
             {
-                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[m.fUID + m.fServiceType + m.fName]);
+                FENSANIADeviceInfo dup = new FENSANIADeviceInfo(fDeviceListWithNames[key]);
                 dup.fFirmware = FirmwareVersion.CreateFirmwareVersion(firmware);
-                fDeviceListWithNames[m.fUID + m.fServiceType + m.fName] = dup;
+                fDeviceListWithNames[key] = dup;
                 // Precondition: fModel is non-null.
                 if (!dup.fModel.Equals(""))
                 {
-                    CheckCurrentFirmware(dup, m.fUID + m.fServiceType + m.fName);
+                    CheckCurrentFirmware(dup, key);
                 }
             }
         }
